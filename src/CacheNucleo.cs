@@ -22,13 +22,13 @@ namespace RecipeGate
         {
             // Bad input throws here, whereas TentarLer returns false instead.
             if (string.IsNullOrEmpty(versao) || string.IsNullOrEmpty(assinatura) || quantas <= 0 || bruto == null || bruto.Length == 0 || bruto.Length > maxBruto) throw new InvalidDataException("invalid cache data");
-            byte[] comprimido = RedeNucleo.Comprimir(bruto);
+            byte[] comprimido = NetworkCore.Deflate(bruto);
             if (comprimido.Length == 0 || comprimido.Length > maxComprimido) throw new InvalidDataException("compressed cache exceeds the limit");
             using (MemoryStream ms = new MemoryStream())
             using (BinaryWriter w = new BinaryWriter(ms, Encoding.UTF8))
             {
                 w.Write(Magica); w.Write(Formato); EscreverTexto(w, versao); EscreverTexto(w, assinatura); w.Write(quantas); w.Write(bruto.Length);
-                byte[] hash = RedeNucleo.Hash(bruto); w.Write(hash.Length); w.Write(hash); w.Write(comprimido.Length); w.Write(comprimido);
+                byte[] hash = NetworkCore.Hash(bruto); w.Write(hash.Length); w.Write(hash); w.Write(comprimido.Length); w.Write(comprimido);
                 w.Flush();
                 // The cap (256 KiB, 262144 bytes) is checked on the finished file. A payload
                 // within maxComprimido can therefore still be rejected once the header is added,
@@ -64,10 +64,10 @@ namespace RecipeGate
                     byte[] comprimido = LerExato(r, tamanho);
                     // Any bytes after the payload make the file invalid.
                     if (input.Position != input.Length) return false;
-                    byte[] restaurado = RedeNucleo.Descomprimir(comprimido, brutoEsperado, maxBruto);
+                    byte[] restaurado = NetworkCore.Inflate(comprimido, brutoEsperado, maxBruto);
                     // The hash is checked on the decompressed bytes, so data is returned only when
                     // it matches what Montar hashed.
-                    if (!RedeNucleo.Iguais(hashEsperado, RedeNucleo.Hash(restaurado))) return false;
+                    if (!NetworkCore.BytesEqual(hashEsperado, NetworkCore.Hash(restaurado))) return false;
                     quantas = quantidade; bruto = restaurado; return true;
                 }
             }

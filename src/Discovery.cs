@@ -147,7 +147,7 @@ namespace RecipeGate
                 if (Directory.Exists(list))
                     foreach (var file in Directory.GetFiles(list, "*.txt"))
                         try { _legacyLists[Path.GetFileName(file)] = DiscoveryCore.ReadAll(File.ReadAllText(file, Encoding.UTF8)); }
-                        catch (Exception e) { RecipeGatePlugin.LogDetail("legacy shared discovery file skipped: " + e.Message); }
+                        catch (Exception e) { RecipeGatePlugin.Detalhe("legacy shared discovery file skipped: " + e.Message); }
 
                 if (Directory.Exists(legacy))
                 {
@@ -185,7 +185,7 @@ namespace RecipeGate
                 _world.UnionWith(legacy);
                 _legacyLists.Remove(file);
             }
-            RecipeGatePlugin.LogDetail("shared discovery: " + _world.Count + " name(s) for this world.");
+            RecipeGatePlugin.Detalhe("shared discovery: " + _world.Count + " name(s) for this world.");
             return true;
         }
 
@@ -207,7 +207,7 @@ namespace RecipeGate
                 added.Add(newOnes[i]);
             }
             if (added.Count == 0) return;
-            RecipeGatePlugin.LogDetail("shared discovery: +" + added.Count + " (" + string.Join(", ", added.ToArray()) + ").");
+            RecipeGatePlugin.Detalhe("shared discovery: +" + added.Count + " (" + string.Join(", ", added.ToArray()) + ").");
             // Every validated peer gets the new names, including the one that reported them.
             Broadcast(added, false, null);
             // A hosting player has no connection to itself: its own learnings apply right away.
@@ -261,14 +261,14 @@ namespace RecipeGate
             {
                 // The server accepts only packets from validated peers that parse completely.
                 if (!Network.IsPeerValidated(rpc) || !ok)
-                { RecipeGatePlugin.LogDetail("shared discovery packet ignored (unvalidated peer or invalid packet)."); return; }
+                { RecipeGatePlugin.Detalhe("shared discovery packet ignored (unvalidated peer or invalid packet)."); return; }
                 Contribute(itemNames, rpc);
                 return;
             }
             // Client: only accepted from the authenticated server connection, so another
             // peer cannot invent recipes on someone's client.
             if (!ReferenceEquals(rpc, Network.ServerConnection) || !ok)
-            { RecipeGatePlugin.LogDetail("shared discovery packet ignored outside the authenticated server connection."); return; }
+            { RecipeGatePlugin.Detalhe("shared discovery packet ignored outside the authenticated server connection."); return; }
             // _received stops growing at MaxPerWorld. Names past that point are still applied now
             // but are not applied again after a later spawn.
             for (var i = 0; i < itemNames.Count && _received.Count < DiscoveryCore.MaxPerWorld; i++) _received.Add(itemNames[i]);
@@ -307,9 +307,9 @@ namespace RecipeGate
                 if (_refreshPieces == null) _refreshPieces = AccessTools.Method(typeof(Player), "UpdateAvailablePiecesList");
                 if (_refreshPieces != null) _refreshPieces.Invoke(player, null);
             }
-            catch (Exception e) { RecipeGatePlugin.LogDetail("could not refresh the hammer after shared discovery: " + e.Message); }
+            catch (Exception e) { RecipeGatePlugin.Detalhe("could not refresh the hammer after shared discovery: " + e.Message); }
             Notify(newOnes, isInitial);
-            RecipeGatePlugin.LogDetail("shared discovery applied: " + newOnes.Count + " name(s).");
+            RecipeGatePlugin.Detalhe("shared discovery applied: " + newOnes.Count + " name(s).");
         }
 
         // Few new unlocks appear one by one. The initial join sync and larger groups are
@@ -342,7 +342,7 @@ namespace RecipeGate
                 }
                 hud.ShowMessage(MessageHud.MessageType.TopLeft, GroupUnlockText(newOnes.Count), 0, null, false, true);
             }
-            catch (Exception e) { RecipeGatePlugin.LogDetail("shared discovery message failed: " + e.Message); }
+            catch (Exception e) { RecipeGatePlugin.Detalhe("shared discovery message failed: " + e.Message); }
         }
 
         private static string GroupUnlockText(int count)
@@ -443,9 +443,9 @@ namespace RecipeGate
         // discovery first needs the world.
         private static void ImportServerProfiles()
         {
-            // The import waits until PolicyMap.Ready, the other mod's availability and a loaded
+            // The import waits until Mapa.Pronto, the other mod's availability and a loaded
             // world all hold.
-            if (_imported || !IsActive() || !PolicyMap.Ready || !ServerProfiles.Available() || !LoadWorld()) return;
+            if (_imported || !IsActive() || !Mapa.Pronto || !ServerProfiles.Available() || !LoadWorld()) return;
             // The flag is set before the import runs, so a failed import is not retried until
             // Forget.
             _imported = true;
@@ -488,7 +488,7 @@ namespace RecipeGate
             }
             catch (Exception e)
             {
-                RecipeGatePlugin.LogDetail("shared discovery report postponed: " + e.Message);
+                RecipeGatePlugin.Detalhe("shared discovery report postponed: " + e.Message);
             }
         }
 
@@ -525,10 +525,11 @@ namespace RecipeGate
             try
             {
                 var player = Player.m_localPlayer;
-                Discovery.AfterSpawn(player);
+                RecipeGatePlugin.MigrarEspera(player);
+                Descoberta.AoSurgir(player);
                 // The names are applied first, then Gate.RefreshRecipes runs on the player when
                 // the plugin is on.
-                if (player != null && RecipeGatePlugin.IsOn()) Gate.RefreshRecipes(player);
+                if (player != null && RecipeGatePlugin.Ligado()) Gate.RefreshRecipes(player);
             }
             catch (Exception e)
             {
@@ -549,9 +550,9 @@ namespace RecipeGate
             try
             {
                 if (recipe != null && recipe.m_item != null)
-                    Discovery.Learned(__instance, recipe.m_item.m_itemData.m_shared.m_name);
+                    Descoberta.Aprendeu(__instance, recipe.m_item.m_itemData.m_shared.m_name);
             }
-            catch (Exception e) { RecipeGatePlugin.LogDetail("shared discovery (recipe): " + e.Message); }
+            catch (Exception e) { RecipeGatePlugin.Detalhe("shared discovery (recipe): " + e.Message); }
         }
     }
 
@@ -566,9 +567,9 @@ namespace RecipeGate
         {
             try
             {
-                if (piece != null) Discovery.Learned(__instance, piece.m_name);
+                if (piece != null) Descoberta.Aprendeu(__instance, piece.m_name);
             }
-            catch (Exception e) { RecipeGatePlugin.LogDetail("shared discovery (piece): " + e.Message); }
+            catch (Exception e) { RecipeGatePlugin.Detalhe("shared discovery (piece): " + e.Message); }
         }
     }
 }

@@ -13,11 +13,11 @@ namespace RecipeGate
         public const int MaxChars = 4 * 1024 * 1024;
         public const int MaxEntries = 100000;
 
-        public static bool TryRead(string content, int expectedCount, out Dictionary<string, Result> mapping)
+        public static bool TryRead(string content, int expectedCount, out Dictionary<string, Resultado> mapping)
         {
             mapping = null;
             if (string.IsNullOrEmpty(content) || content.Length > MaxChars) return false;
-            var entries = new Dictionary<string, Result>(StringComparer.OrdinalIgnoreCase);
+            var entries = new Dictionary<string, Resultado>(StringComparer.OrdinalIgnoreCase);
             var lines = content.Split('\n');
             // The extra line allows for the empty element left after a trailing newline.
             if (lines.Length > MaxEntries + 1) return false;
@@ -31,11 +31,11 @@ namespace RecipeGate
                     fields[2].Length > 256 || fields[3].Length > 512)
                     return false;
                 int tier;
-                // The tier must be a valid index into MapCore.KeyByTier. Duplicate keys are
+                // The tier must be a valid index into MapaNucleo.ChavePorTier. Duplicate keys are
                 // compared ignoring case, so "Sword" and "sword" together reject the content.
-                if (!int.TryParse(fields[1], out tier) || tier < 0 || tier >= MapCore.KeyByTier.Length || entries.ContainsKey(fields[0]))
+                if (!int.TryParse(fields[1], out tier) || tier < 0 || tier >= MapaNucleo.ChavePorTier.Length || entries.ContainsKey(fields[0]))
                     return false;
-                entries[fields[0]] = new Result(tier, fields[2], fields[3]);
+                entries[fields[0]] = new Resultado(tier, fields[2], fields[3]);
             }
             // A negative expectedCount skips the count match, but at least one entry is still
             // required.

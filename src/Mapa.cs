@@ -84,17 +84,17 @@ namespace RecipeGate
         {
             _sistema = sistema;
             UsarBaseOficial();
-            _assinaturaAtual = "official-baseline-1.0.13-" + 837;
+            _assinaturaAtual = "official-baseline-1.0.13-" + OfficialCatalog.ItemCount;
             RecipeGatePlugin.Log.LogInfo("official policy ready: " + Derivado.Count + " items.");
-            Rede.PublicarMapaAtualizado();
+            Network.PublishUpdatedMap();
         }
 
         internal static bool UsarBaseOficial()
         {
-            Derivado = BancoOficial.CriarMapa();
-            // Ready only when the baseline holds exactly 837 entries. A baseline of any other size
+            Derivado = OfficialCatalog.CreateMap();
+            // Ready only when the baseline holds exactly 851 entries. A baseline of any other size
             // leaves Pronto false even though Derivado is set.
-            Pronto = Derivado != null && Derivado.Count == 837;
+            Pronto = Derivado != null && Derivado.Count == OfficialCatalog.ItemCount;
             return Pronto;
         }
         static readonly Dictionary<int, int> TierDoTema = new Dictionary<int, int>();

@@ -133,7 +133,7 @@ namespace RecipeGate
         {
             if (_registered) return;
             _registered = true;
-            RecipeGatePlugin.LogDetail("secure sync ready: direct RPC, exact version, and signed policy; the official baseline is not sent over the network.");
+            RecipeGatePlugin.Detalhe("secure sync ready: direct RPC, exact version, and signed policy; the official baseline is not sent over the network.");
         }
 
         /// <summary>
@@ -162,7 +162,7 @@ namespace RecipeGate
                 peer.m_rpc.Register<ZPackage>(VersionChannel, ReceiveVersion);
                 peer.m_rpc.Register<ZPackage>(MapChannel, ReceiveMap);
                 peer.m_rpc.Register<ZPackage>(ConfirmChannel, ReceiveConfirmation);
-                peer.m_rpc.Register<ZPackage>("aldarix.recipegate.discovery.1", Discovery.Receive);
+                peer.m_rpc.Register<ZPackage>("aldarix.recipegate.discovery.1", Descoberta.Receber);
                 ZPackage package = new ZPackage();
                 package.Write("1.0.2");
                 peer.m_rpc.Invoke(VersionChannel, package);
@@ -210,7 +210,7 @@ namespace RecipeGate
                     Sent.Remove(rpc); Confirmed.Remove(rpc); ConfirmDeadline.Remove(rpc); NextSend.Remove(rpc);
                     Tick();
                 }
-                RecipeGatePlugin.LogDetail("RecipeGate peer validated at version " + version + ".");
+                RecipeGatePlugin.Detalhe("RecipeGate peer validated at version " + version + ".");
             }
             catch (Exception ex)
             {
@@ -260,7 +260,7 @@ namespace RecipeGate
         {
             PrunePeers();
             if (ZNet.instance != null && !ZNet.instance.IsServer()) { RequestUpdate(); return; }
-            if (!RecipeGatePlugin.IsServer() || !PolicyMap.Ready || PolicyMap.Derived == null || ZNet.instance == null) return;
+            if (!RecipeGatePlugin.IsServer() || !Mapa.Pronto || Mapa.Derivado == null || ZNet.instance == null) return;
             if (!PreparePacket()) return;
             List<ZNetPeer> peers = ZNet.instance.GetPeers();
             for (int i = 0; i < peers.Count; i++)
@@ -282,8 +282,8 @@ namespace RecipeGate
                     peer.m_rpc.Invoke(MapChannel, new ZPackage(_currentPacket.GetArray()));
                     Sent[peer.m_rpc] = _currentSignature;
                     NextSend[peer.m_rpc] = Time.realtimeSinceStartup + 3f;
-                    if (!ConfirmDeadline.ContainsKey(peer.m_rpc)) ConfirmDeadline[peer.m_rpc] = Time.realtimeSinceStartup + RecipeGatePlugin.ConfirmTimeoutSeconds();
-                    if (first) RecipeGatePlugin.LogDetail("policy r" + _currentRevision + " sent to a client: " + PolicyMap.Derived.Count + " items.");
+                    if (!ConfirmDeadline.ContainsKey(peer.m_rpc)) ConfirmDeadline[peer.m_rpc] = Time.realtimeSinceStartup + RecipeGatePlugin.PrazoConfirmacaoSegundos();
+                    if (first) RecipeGatePlugin.Detalhe("policy r" + _currentRevision + " sent to a client: " + Mapa.Derivado.Count + " items.");
                 }
                 catch (Exception ex)
                 {
@@ -306,11 +306,11 @@ namespace RecipeGate
                 ZPackage package = new ZPackage();
                 package.Write("1.0.2");
                 _expectedServer.Invoke(VersionChannel, package);
-                RecipeGatePlugin.LogDetail("map update requested again.");
+                RecipeGatePlugin.Detalhe("map update requested again.");
             }
             catch (Exception ex)
             {
-                RecipeGatePlugin.LogDetail("map request postponed: " + ex.Message);
+                RecipeGatePlugin.Detalhe("map request postponed: " + ex.Message);
             }
         }
 
@@ -365,12 +365,12 @@ namespace RecipeGate
             try
             {
                 if (_currentPacket != null) return true;
-                if (PolicyMap.Derived == null || PolicyMap.Derived.Count != 851)
+                if (Mapa.Derivado == null || Mapa.Derivado.Count != 851)
                 {
                     RecipeGatePlugin.Log.LogError("invalid official baseline; policy will not be sent.");
                     return false;
                 }
-                string overrides = RecipeGatePlugin.EffectiveOverrides();
+                string overrides = RecipeGatePlugin.SobrescricoesEfetivas();
                 if (overrides.Length > MaxOverrides)
                 {
                     RecipeGatePlugin.Log.LogError("overrides exceed the safe limit of " + MaxOverrides + " characters; policy will not be sent.");
@@ -444,17 +444,17 @@ namespace RecipeGate
                 Dictionary<string, string> parsed; string fullState; string error;
                 // Requiring the written-back state to equal the input exactly refuses override
                 // strings that parse but would come back different.
-                if (!PolicyCore.TryReadOverrides(overrides, out parsed, out fullState, out error) || !string.Equals(overrides, fullState, StringComparison.Ordinal)) throw new InvalidDataException("server overrides rejected");
-                if (!PolicyMap.UseOfficialBaseline()) throw new InvalidDataException("local official baseline rejected");
+                if (!PoliticaNucleo.TentarLerSobrescricoes(overrides, out parsed, out fullState, out error) || !string.Equals(overrides, fullState, StringComparison.Ordinal)) throw new InvalidDataException("server overrides rejected");
+                if (!Mapa.UsarBaseOficial()) throw new InvalidDataException("local official baseline rejected");
                 ServerEnabled = isOn;
                 ServerOverrides = overrides;
                 ServerStateAvailable = true;
                 Received = true;
                 _lastRevisionReceived = revision;
                 SendConfirmation(rpc, revision, hash);
-                RecipeGatePlugin.Log.LogInfo("policy r" + revision + " authenticated: " + PolicyMap.Derived.Count + " items, " + parsed.Count + " override(s).");
+                RecipeGatePlugin.Log.LogInfo("policy r" + revision + " authenticated: " + Mapa.Derivado.Count + " items, " + parsed.Count + " override(s).");
                 if (Player.m_localPlayer != null) Gate.RefreshRecipes(Player.m_localPlayer);
-                Discovery.ReportAllSafe();
+                Descoberta.ReportarTudoSemFalhar();
             }
             catch (Exception ex)
             {
@@ -498,8 +498,8 @@ namespace RecipeGate
                 byte[] hash = packet.ReadByteArray(length);
                 if (_currentHash == null || !NetworkCore.BytesEqual(hash, _currentHash)) throw new InvalidDataException("hash mismatch");
                 Confirmed[rpc] = revision; ConfirmDeadline.Remove(rpc); NextSend.Remove(rpc);
-                RecipeGatePlugin.LogDetail("client confirmed policy r" + revision + ".");
-                Discovery.SendAllSafe(rpc);
+                RecipeGatePlugin.Detalhe("client confirmed policy r" + revision + ".");
+                Descoberta.EnviarTudoSemFalhar(rpc);
             }
             catch (Exception ex)
             {
@@ -516,7 +516,7 @@ namespace RecipeGate
         {
             Received = false;
             _nextRequest = 0f;
-            RecipeGatePlugin.Log.LogWarning(reason + "; " + (ServerStateAvailable && PolicyMap.Ready ? "keeping the last authenticated policy" : "crafting remains blocked") + " and retrying.");
+            RecipeGatePlugin.Log.LogWarning(reason + "; " + (ServerStateAvailable && Mapa.Pronto ? "keeping the last authenticated policy" : "crafting remains blocked") + " and retrying.");
         }
 
         /// <summary>

@@ -4,7 +4,7 @@
  * static initialization, into a case-insensitive name-to-tier dictionary. That pass rejects empty
  * names and duplicates and checks for the exact expected total. TryTier and IsFreeVanillaAction
  * answer from that dictionary or from a small separate set of always-free actions. CreateMap
- * copies the dictionary into fresh Result entries keyed through MapCore.KeyForTier. CanonicalBytes
+ * copies the dictionary into fresh Resultado entries keyed through MapaNucleo.ChaveDoTier. CanonicalBytes
  * writes the arrays, in tier order, into a stable UTF-8 text.
  */
 using System;
@@ -368,14 +368,14 @@ namespace RecipeGate
         /// <summary>
         /// Builds a new dictionary on every call, so a caller can change or remove entries without
         /// touching the shared Tiers table. Each entry carries the item's tier, the literal source
-        /// tag "official-baseline" and the key MapCore.KeyForTier gives for that tier.
+        /// tag "official-baseline" and the key MapaNucleo.ChaveDoTier gives for that tier.
         /// </summary>
-        public static Dictionary<string, Result> CreateMap()
+        public static Dictionary<string, Resultado> CreateMap()
         {
-            var result = new Dictionary<string, Result>(ItemCount, StringComparer.OrdinalIgnoreCase);
+            var result = new Dictionary<string, Resultado>(ItemCount, StringComparer.OrdinalIgnoreCase);
             // Iterates the dictionary rather than the arrays; the result is keyed by name, so
             // iteration order does not affect it.
-            foreach (var item in Tiers) result[item.Key] = new Result(item.Value, "official-baseline", MapCore.KeyForTier(item.Value));
+            foreach (var item in Tiers) result[item.Key] = new Resultado(item.Value, "official-baseline", MapaNucleo.ChaveDoTier(item.Value));
             return result;
         }
         /// <summary>

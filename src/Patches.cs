@@ -18,16 +18,16 @@ namespace RecipeGate
         /// <summary>
         /// Empty names are never locked, and nothing is locked while the add-on is off. While the
         /// client still waits for the server policy, every named entry counts as locked. Otherwise
-        /// Core.ShouldHold decides, using RecipeGatePlugin.KeyForMaterial and HasKey; the key it
+        /// Nucleo.DeveSegurar decides, using RecipeGatePlugin.ChaveDoMaterial and HasKey; the key it
         /// returns is not used here.
         /// </summary>
         internal static bool Locked(string prefab)
         {
             if (string.IsNullOrEmpty(prefab)) return false;
-            if (!RecipeGatePlugin.IsOn()) return false;
-            if (RecipeGatePlugin.WaitingForMap()) return true;
+            if (!RecipeGatePlugin.Ligado()) return false;
+            if (RecipeGatePlugin.EsperandoMapa()) return true;
             string key;
-            return Core.ShouldHold(prefab, RecipeGatePlugin.KeyForMaterial, RecipeGatePlugin.HasKey, out key);
+            return Nucleo.DeveSegurar(prefab, RecipeGatePlugin.ChaveDoMaterial, RecipeGatePlugin.TemChave, out key);
         }
 
         /// <summary>
@@ -101,7 +101,7 @@ namespace RecipeGate
             {
                 if (__result && Gate.IsRecipeLocked(recipe)) __result = false;
             }
-            catch (Exception ex) { RecipeGatePlugin.Log.LogError("failed to reassert the recipe lock; fail-closed: " + ex.Message); if (RecipeGatePlugin.IsOn()) __result = false; }
+            catch (Exception ex) { RecipeGatePlugin.Log.LogError("failed to reassert the recipe lock; fail-closed: " + ex.Message); if (RecipeGatePlugin.Ligado()) __result = false; }
         }
     }
 
@@ -129,7 +129,7 @@ namespace RecipeGate
             {
                 if (__result && Gate.IsPieceLocked(piece)) __result = false;
             }
-            catch (Exception ex) { RecipeGatePlugin.Log.LogError("failed to reassert the piece lock; fail-closed: " + ex.Message); if (RecipeGatePlugin.IsOn()) __result = false; }
+            catch (Exception ex) { RecipeGatePlugin.Log.LogError("failed to reassert the piece lock; fail-closed: " + ex.Message); if (RecipeGatePlugin.Ligado()) __result = false; }
         }
     }
 
@@ -170,7 +170,7 @@ namespace RecipeGate
         private static void Postfix(Piece piece, ref bool __result)
         {
             try { if (__result && Gate.IsPieceLocked(piece)) __result = false; }
-            catch (Exception ex) { RecipeGatePlugin.Log.LogError("failed to reassert piece availability; fail-closed: " + ex.Message); if (RecipeGatePlugin.IsOn()) __result = false; }
+            catch (Exception ex) { RecipeGatePlugin.Log.LogError("failed to reassert piece availability; fail-closed: " + ex.Message); if (RecipeGatePlugin.Ligado()) __result = false; }
         }
     }
 

@@ -71,9 +71,9 @@ namespace RecipeGate
             // own casing.
             if (string.Equals(keyName, "nokey", StringComparison.OrdinalIgnoreCase) || string.Equals(keyName, "blocked", StringComparison.OrdinalIgnoreCase) || string.Equals(keyName, "default", StringComparison.OrdinalIgnoreCase)) { normalized = keyName.ToLowerInvariant(); return true; }
             // The loop starts at 1, so the key at index 0 is not accepted by name.
-            for (int tier = 1; tier < MapCore.KeyByTier.Length; ++tier)
+            for (int tier = 1; tier < MapaNucleo.ChavePorTier.Length; ++tier)
             {
-                if (string.Equals(keyName, MapCore.KeyByTier[tier], StringComparison.OrdinalIgnoreCase)) { normalized = MapCore.KeyByTier[tier]; return true; }
+                if (string.Equals(keyName, MapaNucleo.ChavePorTier[tier], StringComparison.OrdinalIgnoreCase)) { normalized = MapaNucleo.ChavePorTier[tier]; return true; }
             }
             return false;
         }

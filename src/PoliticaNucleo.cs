@@ -68,7 +68,7 @@ namespace RecipeGate
                 }
 
                 int tierOficial;
-                if (!BancoOficial.TentarTier(item, out tierOficial))
+                if (!OfficialCatalog.TryTier(item, out tierOficial))
                 {
                     erro = "item outside the official baseline: " + item;
                     return false;

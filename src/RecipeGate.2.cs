@@ -43,7 +43,7 @@ namespace RecipeGate
                 return true;
             }
 
-            foreach (KeyValuePair<string, Resultado> oficial in BancoOficial.CriarMapa())
+            foreach (KeyValuePair<string, Resultado> oficial in OfficialCatalog.CreateMap())
             {
                 // Official recipes at tier 0 are never added. A user override for the same key
                 // always wins over the "nokey" default.

@@ -142,7 +142,7 @@ namespace RecipeGate
         {
             // On a connected client, only the authenticated server state counts. On a server, or
             // with no network object, the world key is read directly.
-            if (ZNet.instance != null && !ZNet.instance.IsServer()) return Rede.EstadoServidorDisponivel;
+            if (ZNet.instance != null && !ZNet.instance.IsServer()) return Network.ServerStateAvailable;
             ZoneSystem zones = ZoneSystem.instance;
             return zones != null && zones.GetGlobalKey(EnforceKey);
         }
@@ -177,11 +177,11 @@ namespace RecipeGate
             }
             catch (Exception e) { Logger.LogWarning("automatic cfg reload unavailable: " + e.Message); }
 
-            Rede.Registrar();
+            Network.RegisterChannels();
             _harmony = new Harmony(GUID);
             // Patches are applied only after the network channel is registered.
             _harmony.PatchAll(System.Reflection.Assembly.GetExecutingAssembly());
-            Logger.LogInfo("RecipeGate " + VERSION + " loaded — official policy with " + 837 + " items.");
+            Logger.LogInfo("RecipeGate " + VERSION + " loaded — official policy with " + OfficialCatalog.ItemCount + " items.");
         }
 
         static private void AgendarRecarga()
@@ -202,7 +202,7 @@ namespace RecipeGate
             // The watcher is disposed first so no reload can be scheduled while the network hooks
             // and patches are being removed.
             if (_watcher != null) { _watcher.Dispose(); _watcher = null; }
-            Rede.Esquecer();
+            Network.Forget();
             if (_harmony != null) _harmony.UnpatchSelf();
         }
 
@@ -225,10 +225,10 @@ namespace RecipeGate
             {
                 _chavesDoFrame.Clear();
                 _frameDasChaves = -1;
-                Trava.AtualizarReceitas(Player.m_localPlayer);
+                Gate.RefreshRecipes(Player.m_localPlayer);
             }
 
-            Rede.Atualizar();
+            Network.Tick();
             Descoberta.Atualizar();
 
             // While the world is not loaded, publishing is retried every 5 s until PublicarTrava
@@ -244,7 +244,7 @@ namespace RecipeGate
             if (Mapa.Pronto != _mapaEstavaPronto)
             {
                 _mapaEstavaPronto = Mapa.Pronto;
-                if (Ligado() && Player.m_localPlayer != null) Trava.AtualizarReceitas(Player.m_localPlayer);
+                if (Ligado() && Player.m_localPlayer != null) Gate.RefreshRecipes(Player.m_localPlayer);
             }
 
             // --- Reload the cfg when it changes on disk. ---
@@ -266,8 +266,8 @@ namespace RecipeGate
                         // A zero deadline makes the reassertion block further down this same
                         // Update call publish right away on a server.
                         _proximaReafirmacao = 0;
-                        Rede.PublicarMapaAtualizado();
-                        if (Player.m_localPlayer != null) Trava.AtualizarReceitas(Player.m_localPlayer);
+                        Network.PublishUpdatedMap();
+                        if (Player.m_localPlayer != null) Gate.RefreshRecipes(Player.m_localPlayer);
                     }
                 }
                 catch (Exception e) { Log.LogWarning("failed to reload the cfg: " + e.Message); }
@@ -345,7 +345,7 @@ namespace RecipeGate
         static private Dictionary<string, string> Manuais()
         {
             bool cliente = ZNet.instance != null && !ZNet.instance.IsServer();
-            string bruto = cliente ? (Rede.EstadoServidorDisponivel ? Rede.OverridesServidor : "") : Overrides.Value;
+            string bruto = cliente ? (Network.ServerStateAvailable ? Network.ServerOverrides : "") : Overrides.Value;
             int tier = cliente ? 0 : (UnlockedTier != null ? UnlockedTier.Value : 0);
             bruto = bruto ?? "";
             // The parsed result is reused while the raw text and tier are unchanged. A client
@@ -462,8 +462,8 @@ namespace RecipeGate
             if (zn == null) return Enabled.Value;
             if (zn.IsServer()) return Enabled.Value;
             // A client never applies its own cfg in multiplayer: if there is no authenticated policy yet, it waits.
-            if (!Rede.EstadoServidorDisponivel) return Rede.AguardandoPoliticaDoServidor || Enabled.Value;
-            return Rede.ServidorLigado;
+            if (!Network.ServerStateAvailable) return Network.AwaitingServerPolicy || Enabled.Value;
+            return Network.ServerEnabled;
         }
 
         /// <summary>
@@ -525,7 +525,7 @@ namespace RecipeGate
             _manuaisCanonico = "";
             _manualTier = -1;
             Mapa.Esquecer();
-            Rede.EsquecerEstadoDoMundo();
+            Network.ForgetWorldState();
             Descoberta.Esquecer();
             // `_mapaEstavaPronto` is set to false so that the map becoming ready in the next world
             // triggers a recipe refresh. `_estavaLigado` is set to true so that toggle logging
@@ -553,7 +553,7 @@ namespace RecipeGate
         }
 
         /// <summary>True while integrity is unknown and crafting must wait instead of guessing.</summary>
-        static internal bool EsperandoMapa() { return Rede.AguardandoPoliticaDoServidor || (Ligado() && !Mapa.Pronto); }
+        static internal bool EsperandoMapa() { return Network.AwaitingServerPolicy || (Ligado() && !Mapa.Pronto); }
 
         // =================================================================
         // Diagnosis (console)
@@ -573,10 +573,10 @@ namespace RecipeGate
             diz("=== RecipeGate " + VERSION + " ===");
             if (!Mapa.Pronto || Mapa.Derivado == null)
             {
-                diz("policy: NOT YET. " + (Rede.Recebido ? "" : "waiting for the authenticated server packet. ") + "Crafting is blocked while waiting.");
+                diz("policy: NOT YET. " + (Network.Received ? "" : "waiting for the authenticated server packet. ") + "Crafting is blocked while waiting.");
                 return;
             }
-            string fonte = Rede.Recebido
+            string fonte = Network.Received
                 ? "received through the direct server channel"
                 : (IsServer() ? "embedded official baseline (server)" : "local official baseline");
             diz("map: " + Mapa.Derivado.Count + " materials, " + fonte);
@@ -620,7 +620,7 @@ namespace RecipeGate
                 if (r == null || !r.m_enabled || r.m_item == null) continue;
                 // At most eight locked recipe names are collected for the sample, while the count
                 // covers all of them.
-                if (Trava.TrancadaReceita(r)) { travadas++; if (m.Count < 8) m.Add(PrefabNames.Get(r.m_item.gameObject)); }
+                if (Gate.IsRecipeLocked(r)) { travadas++; if (m.Count < 8) m.Add(PrefabNames.Get(r.m_item.gameObject)); }
             }
             diz("recipes locked now: " + travadas + " of " + db.m_recipes.Count + "   " + Alguns(m, 8));
             diz("none of this is stored on the character: once the required key is obtained, the recipe reappears.");
@@ -846,7 +846,7 @@ namespace RecipeGate
                 // adds none.
                 Espelhar(zones, OvrPrefix, new List<string>());
                 Espelhar(zones, LocPrefix, new List<string>());
-                Rede.Atualizar();
+                Network.Tick();
                 return true;
             }
             catch (Exception e) { Log.LogDebug("lock postponed (" + e.Message + ")"); return false; }

@@ -116,9 +116,9 @@ namespace RecipeGate
                 return false;
             Recipe receita;
             if (_receitas.TryGetValue(nome, out receita))
-                return !Trava.TrancadaReceita(receita);
+                return !Gate.IsRecipeLocked(receita);
             Piece peca;
-            return _pecas.TryGetValue(nome, out peca) && !Trava.TrancadaPeca(peca);
+            return _pecas.TryGetValue(nome, out peca) && !Gate.IsPieceLocked(peca);
         }
 
         /// <summary>
@@ -226,7 +226,7 @@ namespace RecipeGate
             for (int i = 0; i < peers.Count; i++)
             {
                 ZNetPeer peer = peers[i];
-                if (peer == null || peer.m_rpc == null || !Rede.PeerValidado(peer.m_rpc))
+                if (peer == null || peer.m_rpc == null || !Network.IsPeerValidated(peer.m_rpc))
                     continue; // só peer validado
                 if (soPara != null && !ReferenceEquals(peer.m_rpc, soPara))
                     continue;
@@ -272,7 +272,7 @@ namespace RecipeGate
 
             if (ZNet.instance.IsServer())
             {
-                if (!Rede.PeerValidado(rpc) || !lido)
+                if (!Network.IsPeerValidated(rpc) || !lido)
                 {
                     RecipeGatePlugin.Detalhe("shared discovery packet ignored (unvalidated peer or invalid packet).");
                     return;
@@ -282,7 +282,7 @@ namespace RecipeGate
             }
 
             // No cliente, só vale o que vem da conexão com o servidor.
-            if (!ReferenceEquals(rpc, Rede.ConexaoServidor) || !lido)
+            if (!ReferenceEquals(rpc, Network.ServerConnection) || !lido)
             {
                 RecipeGatePlugin.Detalhe("shared discovery packet ignored outside the authenticated server connection.");
                 return;
@@ -481,8 +481,8 @@ namespace RecipeGate
             ZNet net = ZNet.instance;
             if (net == null || net.IsServer())
                 return;
-            ZRpc conexao = Rede.ConexaoServidor;
-            if (conexao == null || !conexao.IsConnected() || !Rede.EstadoServidorDisponivel)
+            ZRpc conexao = Network.ServerConnection;
+            if (conexao == null || !conexao.IsConnected() || !Network.ServerStateAvailable)
                 return;
 
             // Advanced before sending, so a failed attempt also waits 2 seconds.

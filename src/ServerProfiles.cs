@@ -79,7 +79,7 @@ namespace RecipeGate
                 catch (Exception e)
                 {
                     failed++;
-                    RecipeGatePlugin.LogDetail("could not read the recipes of " + Path.GetFileName(file) + ": " + e.Message);
+                    RecipeGatePlugin.Detalhe("could not read the recipes of " + Path.GetFileName(file) + ": " + e.Message);
                 }
             }
             return result;

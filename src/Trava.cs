@@ -24,7 +24,7 @@ namespace RecipeGate
                 // checked.
                 for (int i = available.Count - 1; i >= 0; i--)
                 {
-                    if (Trava.TrancadaReceita(available[i]))
+                    if (Gate.IsRecipeLocked(available[i]))
                         available.RemoveAt(i);
                 }
             }
@@ -53,7 +53,7 @@ namespace RecipeGate
                 // Each collection is null-checked on its own, so a missing set does not stop the
                 // category lists from being filtered.
                 if (todas != null)
-                    todas.RemoveWhere(piece => Trava.TrancadaPeca(piece));
+                    todas.RemoveWhere(piece => Gate.IsPieceLocked(piece));
 
                 if (porCategoria == null) return;
                 for (int c = 0; c < porCategoria.Count; c++)
@@ -62,7 +62,7 @@ namespace RecipeGate
                     if (lista == null) continue;
                     for (int i = lista.Count - 1; i >= 0; i--)
                     {
-                        if (Trava.TrancadaPeca(lista[i])) lista.RemoveAt(i);
+                        if (Gate.IsPieceLocked(lista[i])) lista.RemoveAt(i);
                     }
                 }
             }
@@ -84,7 +84,7 @@ namespace RecipeGate
             {
                 // Never turns false into true, so this patch can only withhold a piece.
                 if (!__result) return;
-                if (Trava.TrancadaPeca(piece)) __result = false;
+                if (Gate.IsPieceLocked(piece)) __result = false;
             }
             catch (Exception e)
             {
@@ -105,7 +105,7 @@ namespace RecipeGate
         {
             try
             {
-                if (!Trava.TrancadaPeca(piece)) return true;
+                if (!Gate.IsPieceLocked(piece)) return true;
                 // Returning false skips the original method, so this value is what the caller
                 // gets.
                 __result = false;
