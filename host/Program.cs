@@ -125,7 +125,6 @@ namespace RecipeGateHost
                 }
                 ItemDrop item = prefab.AddComponent<ItemDrop>();
                 item.m_itemData.m_shared.m_name = fields[2];
-                item.m_itemData.m_dropPrefab = prefab;
                 db.m_items.Add(prefab);
                 if (fields[0] == "tool") _hammer = item.m_itemData.m_shared.m_buildPieces = prefab.AddComponent<PieceTable>();
                 if (fields[0] != "material") db.m_recipes.Add(new Recipe { name = "Recipe_" + fields[1], m_item = item });

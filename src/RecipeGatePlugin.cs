@@ -737,11 +737,11 @@ namespace RecipeGate
             List<string> jaDesbloqueados = new List<string>();
             int problemas = 0;
 
-            // Step 0 adds no key, and each later step adds that tier's key to the set. An item
-            // opens at the first step where its key is empty or present in the accumulated set.
+            // Step 0 adds tier 0's "nokey" and each later step adds that tier's key to the set. An
+            // item opens at the first step where its key is empty or present in the accumulated set.
             for (int estado = 0; estado < MapaNucleo.ChavePorTier.Length; estado++)
             {
-                if (estado > 0) chaves.Add(MapaNucleo.ChavePorTier[estado]);
+                chaves.Add(MapaNucleo.ChavePorTier[estado]);
 
                 List<string> novos = new List<string>();
                 for (int i = 0; i < itens.Count; i++)

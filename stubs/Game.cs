@@ -17,9 +17,7 @@ public class Character : MonoBehaviour
     public bool IsBoss() => m_boss;
 }
 
-public class Humanoid : Character { }
-
-public class Player : Humanoid
+public class Player : Character
 {
     public enum RequirementMode { CanBuild, IsKnown, CanAlmostBuild }
 
@@ -143,7 +141,7 @@ public class Game : MonoBehaviour
 
 public static class FileHelpers
 {
-    public enum FileSource { Local, Legacy, Cloud }
+    public enum FileSource { Local, Legacy }
 }
 
 /// <summary>All character files live in one folder, which the host sets.</summary>
@@ -228,17 +226,15 @@ public class ItemDrop : MonoBehaviour
     public class ItemData
     {
         public SharedData m_shared = new SharedData();
-        public int m_stack = 1;
-        public GameObject m_dropPrefab;
 
         public Sprite GetIcon() => m_shared.m_icons.Length > 0 ? m_shared.m_icons[0] : null;
 
-        /// <summary>One saved item: its prefab name and stack size.</summary>
+        /// <summary>One saved item: its name and stack size, which the stand-in does not keep.</summary>
         public static ItemData Load(ZPackage pkg, Version.Item version)
         {
             var item = new ItemData();
             item.m_shared.m_name = pkg.ReadString();
-            item.m_stack = pkg.ReadInt();
+            pkg.ReadInt();
             return item;
         }
 
@@ -272,10 +268,9 @@ public class StationExtension : MonoBehaviour
     public CraftingStation m_craftingStation;
 }
 
-public class Recipe : ScriptableObject
+public class Recipe : UnityEngine.Object
 {
     public ItemDrop m_item;
-    public int m_amount = 1;
     public bool m_enabled = true;
     public CraftingStation m_craftingStation;
     public int m_minStationLevel = 1;
@@ -295,7 +290,6 @@ public class Piece : MonoBehaviour
     public class Requirement
     {
         public ItemDrop m_resItem;
-        public int m_amount = 1;
     }
 }
 
@@ -354,25 +348,18 @@ public class Terminal : MonoBehaviour
     public class ConsoleEventArgs
     {
         public string[] Args;
-        public string FullLine;
         public Terminal Context;
     }
 
     public class ConsoleCommand
     {
-        public readonly string Command;
-        public readonly string Description;
-        private readonly ConsoleEvent m_action;
+        internal readonly ConsoleEvent m_action;
 
         public ConsoleCommand(string command, string description, ConsoleEvent action)
         {
-            Command = command;
-            Description = description;
             m_action = action;
             commands[command.ToLowerInvariant()] = this;
         }
-
-        public void RunAction(ConsoleEventArgs args) => m_action(args);
     }
 
     public static readonly Dictionary<string, ConsoleCommand> commands = new Dictionary<string, ConsoleCommand>();
@@ -390,7 +377,7 @@ public class Terminal : MonoBehaviour
         string[] args = text.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
         ConsoleCommand command;
         if (args.Length == 0 || !commands.TryGetValue(args[0].ToLowerInvariant(), out command)) { AddString("unknown command: " + text); return; }
-        command.RunAction(new ConsoleEventArgs { Args = args, FullLine = text, Context = this });
+        command.m_action(new ConsoleEventArgs { Args = args, Context = this });
     }
 }
 

@@ -134,7 +134,6 @@ public class ZNetPeer
 {
     public ZRpc m_rpc;
     public ISocket m_socket;
-    public string m_playerName = "";
     internal bool m_ready;
 
     public ZNetPeer(ZSocket socket)
@@ -153,10 +152,9 @@ public class ZNetPeer
 /// </summary>
 public class ZNet : MonoBehaviour
 {
-    public enum ConnectionStatus { None, Connecting, Connected, ErrorVersion, ErrorDisconnected, ErrorConnectFailed }
+    public enum ConnectionStatus { None, ErrorVersion }
 
     public static ZNet instance;
-    public static ConnectionStatus m_connectionStatus = ConnectionStatus.None;
 
     private bool m_isServer;
     private bool m_isDedicated;
@@ -183,14 +181,12 @@ public class ZNet : MonoBehaviour
     /// <summary>Joins a server; the new peer goes through OnNewConnection, then the player's peer info is sent.</summary>
     public void Connect(string host, int port, string playerName)
     {
-        m_connectionStatus = ConnectionStatus.Connecting;
         ZNetPeer peer = new ZNetPeer(new ZSocket(new TcpClient(host, port)));
         m_peers.Add(peer);
         OnNewConnection(peer);
         var info = new ZPackage();
         info.Write(playerName);
         peer.m_rpc.Invoke("PeerInfo", info);
-        m_connectionStatus = ConnectionStatus.Connected;
     }
 
     /// <summary>The same world name always gives the same non-zero uid.</summary>
@@ -251,14 +247,12 @@ public class ZNet : MonoBehaviour
     {
         ZNetPeer peer = m_peers.Find(p => p.m_rpc == rpc);
         if (peer == null) return;
-        peer.m_playerName = pkg.ReadString();
         peer.m_ready = true;
         ZoneSystem.instance.SendGlobalKeys(peer);
     }
 
     private void RPC_Error(ZRpc rpc, ConnectionStatus error)
     {
-        m_connectionStatus = error;
         Console.Out.WriteLine("connection error: " + error);
     }
 

@@ -3,7 +3,6 @@
 // writes the array's length as an int before its bytes. Not the game's code.
 using System.IO;
 using System.Text;
-using UnityEngine;
 
 public class ZPackage
 {
@@ -23,7 +22,6 @@ public class ZPackage
     }
 
     public void Write(int data) => _writer.Write(data);
-    public void Write(long data) => _writer.Write(data);
     public void Write(float data) => _writer.Write(data);
     public void Write(bool data) => _writer.Write(data);
     public void Write(ushort data) => _writer.Write(data);
@@ -35,26 +33,11 @@ public class ZPackage
         _writer.Write(data);
     }
 
-    public void Write(Vector3 data)
-    {
-        _writer.Write(data.x);
-        _writer.Write(data.y);
-        _writer.Write(data.z);
-    }
-
-    public void Write(ZDOID data)
-    {
-        _writer.Write(data.UserID);
-        _writer.Write(data.ID);
-    }
-
     public int ReadInt() => _reader.ReadInt32();
-    public long ReadLong() => _reader.ReadInt64();
     public float ReadSingle() => _reader.ReadSingle();
     public bool ReadBool() => _reader.ReadBoolean();
     public ushort ReadUShort() => _reader.ReadUInt16();
     public string ReadString() => _reader.ReadString();
-    public Vector3 ReadVector3() => new Vector3(_reader.ReadSingle(), _reader.ReadSingle(), _reader.ReadSingle());
     public ZDOID ReadZDOID() => new ZDOID(_reader.ReadInt64(), _reader.ReadUInt32());
 
     /// <summary>Reads exactly count bytes; a shorter remainder throws.</summary>

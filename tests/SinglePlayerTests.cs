@@ -121,7 +121,10 @@ namespace RecipeGate.Tests
                 Assert.Contains("recipes locked now: 5 of 7", output);
 
                 s.Execute("recipegate simulate");
-                Assert.Contains("=== 7 game recipes against world keys ===", _output.ToString());
+                output = _output.ToString();
+                Assert.Contains("=== 7 game recipes against world keys ===", output);
+                Assert.Contains("   unlocked now: 2   ArmorLeatherChest, Hammer", output);
+                Assert.Contains("   WARNING 1 recipe(s) NEVER unlock: CustomBlade", output);
                 string trace = File.ReadAllText(Path.Combine(dir, "BepInEx", "config", "aldarix.recipegate", "reports", "simulation.txt"));
                 Assert.Contains("unlocked  SwordIron" + new string(' ', 25) + "(defeated_gdking)", trace);
             }
