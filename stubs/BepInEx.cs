@@ -156,7 +156,9 @@ namespace BepInEx.Configuration
             Section = section; Key = key; SettingType = settingType; DefaultValue = defaultValue; Description = description;
         }
 
-        internal string GetSerializedValue() => Convert.ToString(BoxedValue, CultureInfo.InvariantCulture);
+        internal string GetSerializedValue() => Serialize(BoxedValue);
+
+        internal static string Serialize(object value) => value is bool flag ? (flag ? "true" : "false") : Convert.ToString(value, CultureInfo.InvariantCulture);
 
         internal void SetSerializedValue(string text)
         {
@@ -270,7 +272,7 @@ namespace BepInEx.Configuration
                     if (entry.Section != section) continue;
                     foreach (string line in entry.Description.Description.Split('\n')) builder.Append("## ").Append(line).Append('\n');
                     builder.Append("# Setting type: ").Append(entry.SettingType.Name).Append('\n');
-                    builder.Append("# Default value: ").Append(Convert.ToString(entry.DefaultValue, CultureInfo.InvariantCulture)).Append('\n');
+                    builder.Append("# Default value: ").Append(ConfigEntryBase.Serialize(entry.DefaultValue)).Append('\n');
                     if (entry.Description.AcceptableValues != null) builder.Append(entry.Description.AcceptableValues.Describe()).Append('\n');
                     builder.Append(entry.Key).Append(" = ").Append(entry.GetSerializedValue()).Append("\n\n");
                 }

@@ -84,7 +84,7 @@ public class Player : Character
 
     /// <summary>
     /// Player data: version, body values (kept at zero here), an empty inventory, the known
-    /// recipe names, then the custom data as key/value pairs.
+    /// recipe names, the custom data as key/value pairs, then the known material names.
     /// </summary>
     public void Save(ZPackage pkg)
     {
@@ -98,6 +98,8 @@ public class Player : Character
         foreach (string name in m_knownRecipes) pkg.Write(name);
         pkg.Write(m_customData.Count);
         foreach (KeyValuePair<string, string> pair in m_customData) { pkg.Write(pair.Key); pkg.Write(pair.Value); }
+        pkg.Write(m_knownMaterial.Count);
+        foreach (string name in m_knownMaterial) pkg.Write(name);
     }
 
     public void Load(ZPackage pkg)
@@ -111,6 +113,8 @@ public class Player : Character
         for (int i = 0; i < recipes; i++) m_knownRecipes.Add(pkg.ReadString());
         int custom = pkg.ReadInt();
         for (int i = 0; i < custom; i++) m_customData[pkg.ReadString()] = pkg.ReadString();
+        int materials = pkg.ReadInt();
+        for (int i = 0; i < materials; i++) m_knownMaterial.Add(pkg.ReadString());
     }
 }
 
