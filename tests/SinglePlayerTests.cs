@@ -42,14 +42,17 @@ namespace RecipeGate.Tests
         }
 
         [Fact]
-        public void ALaterBossKeyOpensTheEarlierTiersButNotTheLaterOnes()
+        public void ALaterBossKeyOpensTheEarlierTiersButNotTheLaterOnesNorBlockedItems()
         {
-            Session s = Open(NewDir());
+            string dir = NewDir();
+            WriteConfig(dir, "[Server]\nOverrides = AxeBronze=blocked\n");
+            Session s = Open(dir);
             try
             {
                 s.Execute("key defeated_bonemass");
                 s.Wait(0.1);
-                Assert.Equal("craft AxeBronze: yes", s.Execute("craft AxeBronze"));
+                Assert.Equal("craft AxeBronze: no", s.Execute("craft AxeBronze"));
+                Assert.Equal("craft ArmorLeatherChest: yes", s.Execute("craft ArmorLeatherChest"));
                 Assert.Equal("craft SwordIron: yes", s.Execute("craft SwordIron"));
                 Assert.Equal("craft SwordSilver: yes", s.Execute("craft SwordSilver"));
                 Assert.Equal("craft SwordBlackmetal: no", s.Execute("craft SwordBlackmetal"));
