@@ -18,7 +18,7 @@ namespace RecipeGate
         /// <summary>
         /// Empty names are never locked, and nothing is locked while the add-on is off. While the
         /// client still waits for the server policy, every named entry counts as locked. Otherwise
-        /// Nucleo.DeveSegurar decides, using RecipeGatePlugin.ChaveDoMaterial and HasKey; the key it
+        /// Nucleo.DeveSegurar decides, using RecipeGatePlugin.ChaveDoMaterial and TemChave; the key it
         /// returns is not used here.
         /// </summary>
         internal static bool Locked(string prefab)
