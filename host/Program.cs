@@ -29,6 +29,7 @@ namespace RecipeGateHost
         private readonly bool _serverCharacters;
         private readonly Stopwatch _clock = Stopwatch.StartNew();
         private BaseUnityPlugin _plugin;
+        private MethodInfo _pluginUpdate;
         private ZNet _net;
         private Terminal _terminal;
         private PieceTable _hammer;
@@ -106,6 +107,7 @@ namespace RecipeGateHost
             Assembly assembly = Assembly.Load("RecipeGate");
             Type type = assembly.GetTypes().First(t => t.GetCustomAttribute<BepInPlugin>() != null);
             _plugin = (BaseUnityPlugin)new GameObject(type.Name).AddComponent(type);
+            _pluginUpdate = type.GetMethod("Update", BindingFlags.Instance | BindingFlags.NonPublic);
             Chainloader.PluginInfos[_plugin.Info.Metadata.GUID] = _plugin.Info;
         }
 
@@ -138,7 +140,7 @@ namespace RecipeGateHost
             Time.frameCount++;
             Time.realtimeSinceStartup = (float)_clock.Elapsed.TotalSeconds;
             if (ZNet.instance != null) ZNet.instance.Update();
-            if (_plugin != null) _plugin.GetType().GetMethod("Update", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(_plugin, null);
+            if (_plugin != null) _pluginUpdate.Invoke(_plugin, null);
         }
 
         /// <summary>Runs frames at about 30 a second for the given time.</summary>

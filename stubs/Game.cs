@@ -262,10 +262,7 @@ public class HitData
     }
 }
 
-public class CraftingStation : MonoBehaviour
-{
-    public string m_name = "";
-}
+public class CraftingStation : MonoBehaviour { }
 
 public class StationExtension : MonoBehaviour
 {

@@ -48,8 +48,7 @@ namespace RecipeGate.Tests
         {
             int from = Count;
             _process.StandardInput.WriteLine(command);
-            string prefix = command.Split(' ')[0];
-            return WaitFor(line => line.StartsWith(prefix + (command.Contains(" ") ? " " + command.Split(' ')[1] : "") + ":"), from);
+            return WaitFor(line => line.StartsWith(command + ":"), from);
         }
 
         /// <summary>Asks again every half second until the answer holds the text, for at most 20 s.</summary>
