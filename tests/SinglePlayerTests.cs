@@ -178,5 +178,44 @@ namespace RecipeGate.Tests
             Assert.DoesNotContain("$item_chest_leather", SharedList(second, "Asgard"));
             Assert.Contains("$piece_workbench", SharedList(second, "Asgard"));
         }
+        [Fact]
+        public void APortugueseCfgIsMigratedAndOldGeneratedFilesAreTidied()
+        {
+            string dir = NewDir();
+            string portuguese = "[Geral]\nAtivo = true\nLog detalhado = true\n\n[Servidor]\nSobrescricoes = SwordIron=nokey\n";
+            WriteConfig(dir, portuguese);
+            string config = Path.GetDirectoryName(ConfigPath(dir));
+            string reports = Path.Combine(config, "aldarix.recipegate", "reports");
+            Directory.CreateDirectory(reports);
+            File.WriteAllText(Path.Combine(config, "recipegate_simulacao.txt"), "old simulation");
+            File.WriteAllText(Path.Combine(config, "recipegate_mapa.txt"), "old map");
+            File.WriteAllText(Path.Combine(reports, "map.txt"), "new map");
+            File.WriteAllText(Path.Combine(config, "recipegate_cache.txt"), "old cache");
+            Session s = Open(dir);
+            try
+            {
+                Assert.Equal("craft SwordIron: yes", s.Execute("craft SwordIron"));
+                Assert.Equal("craft AxeBronze: no", s.Execute("craft AxeBronze"));
+            }
+            finally { s.Quit(); }
+            string migrated = File.ReadAllText(ConfigPath(dir));
+            Assert.Contains("[General]", migrated);
+            Assert.Contains("Enabled = true", migrated);
+            Assert.Contains("Detailed logging = true", migrated);
+            Assert.Contains("Overrides = SwordIron=nokey", migrated);
+            Assert.DoesNotContain("Geral", migrated);
+            Assert.Equal(portuguese, File.ReadAllText(ConfigPath(dir) + ".before-english.bak"));
+            Assert.Equal("old simulation", File.ReadAllText(Path.Combine(reports, "simulation.txt")));
+            Assert.Equal("new map", File.ReadAllText(Path.Combine(reports, "map.txt")));
+            string[] left = Directory.GetFiles(config);
+            Array.Sort(left, StringComparer.Ordinal);
+            Assert.Equal(new[] { ConfigPath(dir), ConfigPath(dir) + ".before-english.bak" }, left);
+
+            string english = NewDir();
+            WriteConfig(english, "[Server]\nOverrides = AxeBronze=blocked\n");
+            Open(english, runFrames: false).Quit();
+            Assert.Contains("Overrides = AxeBronze=blocked", File.ReadAllText(ConfigPath(english)));
+            Assert.Equal(new[] { ConfigPath(english) }, Directory.GetFiles(Path.GetDirectoryName(ConfigPath(english))));
+        }
     }
 }
