@@ -1,11 +1,12 @@
 /*
  * Runs shared discovery in the game. Harmony postfixes on AddKnownRecipe and AddKnownPiece call
  * Learned. On a client, Learned queues names in _toSend and Tick sends them to the server in
- * batches. On the server, Contribute keeps the new shareable names in the per-world set _world and
- * Broadcasts them to validated peers. Receive passes packets to Contribute on the server, and on a
- * client to Apply, which adds names to the local player's private known set and refreshes the
- * build pieces. Names that arrive before the player exists wait in _toApply for OnLocalSpawn,
- * AfterSpawn applies them again after other plugins, and Forget resets everything between worlds.
+ * batches. On the server, Contribute keeps the new shareable names in the per-world set _world,
+ * saves it, and Broadcasts them to validated peers. Receive passes packets to Contribute on the
+ * server, and on a client to Apply, which adds names to the local player's private known set and
+ * refreshes the build pieces. Names that arrive before the player exists wait in _toApply for
+ * OnLocalSpawn, AfterSpawn applies them again after other plugins, and Forget resets everything
+ * between worlds.
  */
 using System;
 using System.Collections.Generic;
@@ -35,8 +36,10 @@ namespace RecipeGate
         private static FieldInfo _knownRecipesField;
         private static MethodInfo _refreshPieces;
 
-        // Server: the world's shared discovery.
+        // Server: the world's shared discovery, and the file it is saved in (null while it must
+        // not be overwritten).
         private static HashSet<string> _world;
+        private static string _worldFile;
 
         // Lists of the world migrated from the old location: each one is taken
         // when its world loads for the first time, and removed from memory at that point.
@@ -152,8 +155,8 @@ namespace RecipeGate
                 if (Directory.Exists(legacy))
                 {
                     // The old folder is deleted recursively once its lists are read, so those
-                    // lists live on only in memory for this process. If the deletion fails, the
-                    // outer catch logs it, and the lists already read are kept.
+                    // lists live on in memory until their world loads and saves them. If the
+                    // deletion fails, the outer catch logs it, and the lists already read are kept.
                     Directory.Delete(legacy, true);
                     RecipeGatePlugin.Log.LogInfo("removed the old RecipeGate folder from BepInEx/config; " + _legacyLists.Count + " world list(s) kept for this session.");
                 }
@@ -175,8 +178,17 @@ namespace RecipeGate
             // A UID of 0 returns false without caching anything, so the load is tried again on the
             // next call.
             if (uid == 0) return false;
-            _world = new HashSet<string>(StringComparer.Ordinal);
             var file = DiscoveryCore.WorldFileName(zn.GetWorldName(), uid);
+            // The list is saved in the cache folder, outside the old folder ImportLegacyFiles
+            // removes. An unreadable file starts an empty list that is never written over it.
+            _worldFile = Path.Combine(RecipeGatePlugin.DiretorioDoCache(), "shared-discovery", file);
+            try { _world = File.Exists(_worldFile) ? DiscoveryCore.ReadAll(File.ReadAllText(_worldFile, Encoding.UTF8)) : new HashSet<string>(StringComparer.Ordinal); }
+            catch (Exception e)
+            {
+                RecipeGatePlugin.Log.LogWarning("could not read shared discovery (" + e.Message + "); starting an empty list without overwriting the file.");
+                _world = new HashSet<string>(StringComparer.Ordinal);
+                _worldFile = null;
+            }
             HashSet<string> legacy;
             // The legacy list for this file name is merged once and then removed, so a later load
             // cannot merge it again.
@@ -184,6 +196,7 @@ namespace RecipeGate
             {
                 _world.UnionWith(legacy);
                 _legacyLists.Remove(file);
+                Save();
             }
             RecipeGatePlugin.Detalhe("shared discovery: " + _world.Count + " name(s) for this world.");
             return true;
@@ -208,10 +221,23 @@ namespace RecipeGate
             }
             if (added.Count == 0) return;
             RecipeGatePlugin.Detalhe("shared discovery: +" + added.Count + " (" + string.Join(", ", added.ToArray()) + ").");
+            Save();
             // Every validated peer gets the new names, including the one that reported them.
             Broadcast(added, false, null);
             // A hosting player has no connection to itself: its own learnings apply right away.
             if (Player.m_localPlayer != null) Apply(added, false);
+        }
+
+        // A failed write is logged; the next change writes the whole list again.
+        private static void Save()
+        {
+            if (_worldFile == null) return;
+            try
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(_worldFile));
+                File.WriteAllText(_worldFile, DiscoveryCore.SerializeNames(_world), new UTF8Encoding(false));
+            }
+            catch (Exception e) { RecipeGatePlugin.Log.LogWarning("could not save shared discovery: " + e.Message); }
         }
 
         private static void Broadcast(List<string> itemNames, bool isInitial, ZRpc onlyTo)

@@ -381,7 +381,7 @@ namespace RecipeGate
                 for (int i = 0; i < fontes.Count; i++)
                 {
                     var f = fontes[i];
-                    if (f == null || !f.Piso || string.IsNullOrEmpty(f.Prefab)) continue;
+                    if (f == null || !f.Piso || string.IsNullOrEmpty(f.Prefab) || f.Tier < 0) continue;
                     Resultado atual;
                     if (!novo.TryGetValue(f.Prefab, out atual) || atual.Tier < f.Tier)
                         novo[f.Prefab] = new Resultado(f.Tier, "boss", f.Onde);

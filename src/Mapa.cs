@@ -848,16 +848,16 @@ namespace RecipeGate
 
         /// <summary>
         /// Walks from the component up to the root and treats the component as off if any object on
-        /// that path has activeSelf false. Objects above the root do not count, since prefab roots
-        /// are often kept inactive.
+        /// that path below the root has activeSelf false. The root and the objects above it do not
+        /// count, since prefab roots are often kept inactive.
         /// </summary>
         static bool EstaAtivo(Component c, GameObject raiz)
         {
             if (c == null) return false;
             for (Transform t = c.transform; t != null; t = t.parent)
             {
-                if (!t.gameObject.activeSelf) return false;
                 if (raiz != null && t.gameObject == raiz) break;
+                if (!t.gameObject.activeSelf) return false;
             }
             return true;
         }

@@ -267,14 +267,14 @@ namespace RecipeGate
         private static bool IsEnabled(Component c, GameObject root)
         {
             if (c == null) return false;
-            // Walks from the component up through its parents, so any inactive ancestor disables
-            // it.
+            // Walks from the component up through its parents, so any inactive ancestor below the
+            // root disables it.
             for (Transform t = c.transform; t != null; t = t.parent)
             {
-                if (!t.gameObject.activeSelf) return false;
-                // The root's own activeSelf is checked before stopping, so an inactive root counts
-                // as disabled; with a null root the walk goes to the top of the hierarchy.
+                // The walk stops at the root before its own activeSelf is checked, since prefab
+                // roots are often kept inactive; with a null root it goes to the top of the hierarchy.
                 if (root != null && t.gameObject == root) break;
+                if (!t.gameObject.activeSelf) return false;
             }
             return true;
         }
