@@ -116,22 +116,22 @@ namespace RecipeGate
                 List<string> nat = new List<string>();
                 List<string> cx  = new List<string>();
                 Varrer(v.m_prefab, nat, cx, null, 0);
-                int qtFer;
+                int tipoFerramenta;
                 // The returned value is the highest tool tier the vegetation needs, and the out
                 // value is the tool kind. Both go onto every source from this prefab.
-                int tipo = NivelDeFerramenta(v.m_prefab, 0, out qtFer);
+                int nivelFerramenta = NivelDeFerramenta(v.m_prefab, 0, out tipoFerramenta);
                 string onde = Nome(v.m_prefab);
 
                 for (int k = 0; k < nat.Count; k++)
                 {
-                    Fonte fonte = new Fonte(nat[k], tier, tipo, "ground", onde, false);
-                    fonte.TipoFerramenta = qtFer;
+                    Fonte fonte = new Fonte(nat[k], tier, nivelFerramenta, "ground", onde, false);
+                    fonte.TipoFerramenta = tipoFerramenta;
                     fontes.Add(fonte);
                 }
                 for (int k = 0; k < cx.Count; k++)
                 {
-                    Fonte fonte = new Fonte(cx[k], tier, tipo, "ground", onde, true);
-                    fonte.TipoFerramenta = qtFer;
+                    Fonte fonte = new Fonte(cx[k], tier, nivelFerramenta, "ground", onde, true);
+                    fonte.TipoFerramenta = tipoFerramenta;
                     fontes.Add(fonte);
                 }
             }
@@ -1049,14 +1049,14 @@ namespace RecipeGate
                 if (exigido > maior) { maior = exigido; tipoMaior = deQueTipo; }
             };
 
-            TreeBase[] treess = go.GetComponentsInChildren<TreeBase>(true);
-            if (treess.Length > 0) temCorte = true;
-            for (int i = 0; i < treess.Length; i++)
+            TreeBase[] arvores = go.GetComponentsInChildren<TreeBase>(true);
+            if (arvores.Length > 0) temCorte = true;
+            for (int i = 0; i < arvores.Length; i++)
             {
-                considera(treess[i].m_minToolTier, 1);
+                considera(arvores[i].m_minToolTier, 1);
                 int tipoFilho;
-                considera(NivelDeFerramenta(treess[i].m_logPrefab, nivel + 1, out tipoFilho), tipoFilho);
-                considera(NivelDeFerramenta(treess[i].m_stubPrefab, nivel + 1, out tipoFilho), tipoFilho);
+                considera(NivelDeFerramenta(arvores[i].m_logPrefab, nivel + 1, out tipoFilho), tipoFilho);
+                considera(NivelDeFerramenta(arvores[i].m_stubPrefab, nivel + 1, out tipoFilho), tipoFilho);
             }
 
             TreeLog[] paus = go.GetComponentsInChildren<TreeLog>(true);
@@ -1221,22 +1221,22 @@ namespace RecipeGate
         /// </summary>
         static void DoQueProduzSozinho(List<Receita> receitas, GameObject go)
         {
-            string Nm = Nome(go);
+            string nome = Nome(go);
 
             SapCollector sac = go.GetComponent<SapCollector>();
             if (sac != null && sac.m_spawnItem != null)
-                receitas.Add(new Receita(Nome(sac.m_spawnItem.gameObject), null, new string[] { Nm }));
+                receitas.Add(new Receita(Nome(sac.m_spawnItem.gameObject), null, new string[] { nome }));
 
             Beehive bh = go.GetComponent<Beehive>();
             if (bh != null && bh.m_honeyItem != null)
-                receitas.Add(new Receita(Nome(bh.m_honeyItem.gameObject), null, new string[] { Nm }));
+                receitas.Add(new Receita(Nome(bh.m_honeyItem.gameObject), null, new string[] { nome }));
 
             WispSpawner wsp = go.GetComponent<WispSpawner>();
-            if (wsp != null && wsp.m_wispPrefab != null) RendeComoReceita(receitas, wsp.m_wispPrefab, Nm);
+            if (wsp != null && wsp.m_wispPrefab != null) RendeComoReceita(receitas, wsp.m_wispPrefab, nome);
 
             CreatureSpawner csp = go.GetComponent<CreatureSpawner>();
             if (csp != null && csp.m_creaturePrefab != null && go.GetComponent<Piece>() != null)
-                RendeComoReceita(receitas, csp.m_creaturePrefab, Nm);
+                RendeComoReceita(receitas, csp.m_creaturePrefab, nome);
         }
 
         /// <summary>
@@ -1372,11 +1372,11 @@ namespace RecipeGate
                     receitas.Add(new Receita(Nome(c.m_to.gameObject), maquina, new string[] { Nome(c.m_from.gameObject) }));
                 }
 
-            CookingStation cocc = go.GetComponent<CookingStation>();
-            if (cocc != null && cocc.m_conversion != null)
-                for (int k = 0; k < cocc.m_conversion.Count; k++)
+            CookingStation cozinha = go.GetComponent<CookingStation>();
+            if (cozinha != null && cozinha.m_conversion != null)
+                for (int k = 0; k < cozinha.m_conversion.Count; k++)
                 {
-                    CookingStation.ItemConversion c = cocc.m_conversion[k];
+                    CookingStation.ItemConversion c = cozinha.m_conversion[k];
                     if (c == null || c.m_from == null || c.m_to == null) continue;
                     receitas.Add(new Receita(Nome(c.m_to.gameObject), maquina, new string[] { Nome(c.m_from.gameObject) }));
                 }
