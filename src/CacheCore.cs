@@ -60,13 +60,13 @@ namespace RecipeGate
         /// Any failure returns false with howMany 0 and rawData null, including exceptions thrown
         /// by ReadText, ReadExact or Inflate.
         /// </summary>
-        public static bool TryRead(byte[] theFile, string expectedVersion, string expectedSignature, int maxRaw, int maxPacked, out int howMany, out byte[] rawData)
+        public static bool TryRead(byte[] file, string expectedVersion, string expectedSignature, int maxRaw, int maxPacked, out int howMany, out byte[] rawData)
         {
             howMany = 0; rawData = null;
-            if (theFile == null || theFile.Length == 0 || theFile.Length > MaxFile || string.IsNullOrEmpty(expectedVersion) || string.IsNullOrEmpty(expectedSignature)) return false;
+            if (file == null || file.Length == 0 || file.Length > MaxFile || string.IsNullOrEmpty(expectedVersion) || string.IsNullOrEmpty(expectedSignature)) return false;
             try
             {
-                using (var ms = new MemoryStream(theFile, false))
+                using (var ms = new MemoryStream(file, false))
                 using (var reader = new BinaryReader(ms, Encoding.UTF8))
                 {
                     if (reader.ReadInt32() != Magic || reader.ReadInt32() != Format) return false;

@@ -143,18 +143,18 @@ namespace RecipeGate
                 if (!derivado.TryGetValue(item.Key, out r)) { semChave.Add(item.Key); continue; }
                 // A tier outside ChavePorTier gives null, which is printed as "nokey". Tier 0
                 // gives the literal "nokey" string.
-                var naoSei = ChaveDoTier(r.Tier);
+                var chave = ChaveDoTier(r.Tier);
                 var manual = false;
                 if (efetiva != null)
                 {
                     var nova = efetiva(item.Key);
                     // When efetiva disagrees with the derived key, its value is the one compared,
                     // and the line reads "by hand" instead of showing the source.
-                    if (nova != naoSei) { naoSei = nova; manual = true; }
+                    if (nova != chave) { chave = nova; manual = true; }
                 }
                 // This is an ordinal, case-sensitive comparison with the hand-made value.
-                if (naoSei == item.Value) iguais.Add(item.Key);
-                else diferentes.Add(item.Key + ": derived=" + (naoSei ?? "nokey") + " wap=" + item.Value
+                if (chave == item.Value) iguais.Add(item.Key);
+                else diferentes.Add(item.Key + ": derived=" + (chave ?? "nokey") + " wap=" + item.Value
                                     + " (" + (manual ? "by hand" : r.Origem + ": " + r.Onde) + ")");
             }
 
@@ -228,10 +228,10 @@ namespace RecipeGate
 
             // Produtos de ao menos uma receita. Uma fonte Fraca de um desses prefabs
             // e ignorada na primeira passada: o tier vem da receita.
-            var naoSei = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            var produtos = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             for (int i = 0; i < receitas.Count; i++)
                 if (receitas[i] != null && !string.IsNullOrEmpty(receitas[i].Produto))
-                    naoSei.Add(receitas[i].Produto);
+                    produtos.Add(receitas[i].Produto);
 
             for (int volta = 0; volta < maxVoltas; volta++)
             {
@@ -242,7 +242,7 @@ namespace RecipeGate
                 {
                     var f = fontes[i];
                     if (f == null || string.IsNullOrEmpty(f.Prefab) || f.Tier < 0) continue;
-                    if (f.Fraca && naoSei.Contains(f.Prefab)) continue;
+                    if (f.Fraca && produtos.Contains(f.Prefab)) continue;
                     int t = f.Tier;
                     // Tools are looked up only in the previous round's map, so a source that needs
                     // a tool can count at the earliest in the second round.

@@ -84,10 +84,10 @@ namespace RecipeGate
         public static List<string> EmChavesGlobais(string bruto, bool par)
         {
             var lista = new List<string>();
-            var item = LerPendentes(bruto);
-            for (int i = 0; i < item.Count; i++)
+            var partes = LerPendentes(bruto);
+            for (int i = 0; i < partes.Count; i++)
             {
-                var chave = item[i].Trim();
+                var chave = partes[i].Trim();
                 if (chave.Length == 0) continue;
                 if (par)
                 {
@@ -134,9 +134,9 @@ namespace RecipeGate
                 // If every ingredient is empty, the result is false with bastaUm and true without
                 // it.
                 if (string.IsNullOrEmpty(p)) continue;
-                bool na_chave = conhece(p);
-                if (bastaUm) { if (na_chave) algum = true; }
-                else if (!na_chave) return false;
+                bool conhecido = conhece(p);
+                if (bastaUm) { if (conhecido) algum = true; }
+                else if (!conhecido) return false;
             }
             return bastaUm ? algum : true;
         }

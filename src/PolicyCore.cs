@@ -119,12 +119,12 @@ namespace RecipeGate
             for (int index = 0; index < recipeCount; ++index) result.Add(package.ReadString());
             return result;
         }
-        public static bool ServerProfileFile(string theFile)
+        public static bool ServerProfileFile(string fileName)
         {
             // "a_b_c.fch" passes. "a_b.fch" fails with too few underscore-separated parts.
             // "a_backup_c.fch" passes this line but is rejected on the next.
-            if (string.IsNullOrEmpty(theFile) || theFile.Split('_').Length < 3 || !theFile.EndsWith(".fch", StringComparison.OrdinalIgnoreCase)) return false;
-            return !theFile.Contains("_backup_");
+            if (string.IsNullOrEmpty(fileName) || fileName.Split('_').Length < 3 || !fileName.EndsWith(".fch", StringComparison.OrdinalIgnoreCase)) return false;
+            return !fileName.Contains("_backup_");
         }
     }
 }
