@@ -1039,8 +1039,8 @@ namespace RecipeGate
         /// </summary>
         static int NivelDeFerramenta(GameObject go, int nivel, out int tipo)
         {
-            if (go == null || nivel > 3) { tipo = 0; return 0; }
-            int maior = 0, tipoMaior = 0;
+            if (go == null || nivel > 3) { tipo = Tipo.Qualquer; return 0; }
+            int maior = 0, tipoMaior = Tipo.Qualquer;
             bool temCorte = false, temMina = false;
             Action<int, int> considera = delegate(int exigido, int deQueTipo)
             {
@@ -1053,7 +1053,7 @@ namespace RecipeGate
             if (arvores.Length > 0) temCorte = true;
             for (int i = 0; i < arvores.Length; i++)
             {
-                considera(arvores[i].m_minToolTier, 1);
+                considera(arvores[i].m_minToolTier, Tipo.Corte);
                 int tipoFilho;
                 considera(NivelDeFerramenta(arvores[i].m_logPrefab, nivel + 1, out tipoFilho), tipoFilho);
                 considera(NivelDeFerramenta(arvores[i].m_stubPrefab, nivel + 1, out tipoFilho), tipoFilho);
@@ -1063,33 +1063,33 @@ namespace RecipeGate
             if (paus.Length > 0) temCorte = true;
             for (int i = 0; i < paus.Length; i++)
             {
-                considera(paus[i].m_minToolTier, 1);
+                considera(paus[i].m_minToolTier, Tipo.Corte);
                 int tipoFilho;
                 considera(NivelDeFerramenta(paus[i].m_subLogPrefab, nivel + 1, out tipoFilho), tipoFilho);
             }
 
             MineRock5[] pedras5 = go.GetComponentsInChildren<MineRock5>(true);
             if (pedras5.Length > 0) temMina = true;
-            for (int i = 0; i < pedras5.Length; i++) considera(pedras5[i].m_minToolTier, 2);
+            for (int i = 0; i < pedras5.Length; i++) considera(pedras5[i].m_minToolTier, Tipo.Escavacao);
 
             MineRock[] pedras0 = go.GetComponentsInChildren<MineRock>(true);
             if (pedras0.Length > 0) temMina = true;
-            for (int i = 0; i < pedras0.Length; i++) considera(pedras0[i].m_minToolTier, 2);
+            for (int i = 0; i < pedras0.Length; i++) considera(pedras0[i].m_minToolTier, Tipo.Escavacao);
 
             Destructible[] demoliveis = go.GetComponentsInChildren<Destructible>(true);
             for (int i = 0; i < demoliveis.Length; i++)
             {
-                considera(demoliveis[i].m_minToolTier, 2);
+                considera(demoliveis[i].m_minToolTier, Tipo.Escavacao);
                 int tipoFilho;
                 considera(NivelDeFerramenta(demoliveis[i].m_spawnWhenDestroyed, nivel + 1, out tipoFilho), tipoFilho);
             }
 
             // When nothing needs a tier above 0, the kind still follows what the prefab contains.
             // Rocks win over trees. A prefab with only Destructible parts stays at kind 0.
-            if (maior == 0 && tipoMaior == 0)
+            if (maior == 0 && tipoMaior == Tipo.Qualquer)
             {
-                if (temMina) tipoMaior = 2;
-                else if (temCorte) tipoMaior = 1;
+                if (temMina) tipoMaior = Tipo.Escavacao;
+                else if (temCorte) tipoMaior = Tipo.Corte;
             }
             tipo = tipoMaior;
             return maior;

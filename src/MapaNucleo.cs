@@ -508,14 +508,14 @@ namespace RecipeGate
                                            Dictionary<string, Resultado> tier)
         {
             if (ferramentas == null) return 0;
-            if (nivel <= 0 && tipo == 0) return 0;
+            if (nivel <= 0 && tipo == Tipo.Qualquer) return 0;
             int melhor = int.MaxValue;
             for (int i = 0; i < ferramentas.Count; i++)
             {
                 var f = ferramentas[i];
                 if (f == null || f.Nivel < nivel) continue;
-                if (tipo == 1 && !f.Corta) continue;
-                if (tipo == 2 && !f.Escava) continue;
+                if (tipo == Tipo.Corte && !f.Corta) continue;
+                if (tipo == Tipo.Escavacao && !f.Escava) continue;
                 Resultado r;
                 // A tool that is not yet placed, or that is known only from a chest, does not
                 // count.
