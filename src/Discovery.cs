@@ -143,7 +143,7 @@ namespace RecipeGate
             // The keys are file names in the form WorldFileName produces, compared without regard
             // to case, so LoadWorld can look a list up by its own file name.
             _legacyLists = new Dictionary<string, HashSet<string>>(StringComparer.OrdinalIgnoreCase);
-            var legacy = Path.Combine(BepInEx.Paths.ConfigPath, "aldarix.recipegate");
+            var legacy = Path.Combine(BepInEx.Paths.ConfigPath, RecipeGatePlugin.GUID);
             try
             {
                 var list = Path.Combine(legacy, "shared-discovery");

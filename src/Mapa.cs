@@ -84,7 +84,7 @@ namespace RecipeGate
         {
             _sistema = sistema;
             UsarBaseOficial();
-            _assinaturaAtual = "official-baseline-1.0.13-" + OfficialCatalog.ItemCount;
+            _assinaturaAtual = "official-baseline-" + RecipeGatePlugin.VERSION + "-" + OfficialCatalog.ItemCount;
             RecipeGatePlugin.Log.LogInfo("official policy ready: " + Derivado.Count + " items.");
             Network.PublishUpdatedMap();
         }
@@ -676,10 +676,10 @@ namespace RecipeGate
             FileInfo info = new FileInfo(caminho);
             // Files that are empty or larger than 256 KiB are rejected before they are read into
             // memory.
-            if (!info.Exists || info.Length <= 0 || info.Length > 256 * 1024) return false;
+            if (!info.Exists || info.Length <= 0 || info.Length > CacheNucleo.MaxArquivo) return false;
             // The version string and the expected signature are passed to the reader. A cache from
             // another version or another signature is expected to be turned down.
-            return CacheNucleo.TentarLer(File.ReadAllBytes(caminho), "1.0.13", assinatura,
+            return CacheNucleo.TentarLer(File.ReadAllBytes(caminho), RecipeGatePlugin.VERSION, assinatura,
                 maxBruto, MaxComprimidoCache, out contagem, out bruto);
         }
 
@@ -767,7 +767,7 @@ namespace RecipeGate
                     string principal = caminho;
                     string destino = principal;
                     Directory.CreateDirectory(Path.GetDirectoryName(destino));
-                    byte[] frame = CacheNucleo.Montar("1.0.13", assinatura, contagem,
+                    byte[] frame = CacheNucleo.Montar(RecipeGatePlugin.VERSION, assinatura, contagem,
                         bruto, maxBruto, MaxComprimidoCache);
                     string backup = principal + ".bak";
                     // The process id plus a fresh GUID keeps two writers from sharing a temporary

@@ -162,7 +162,7 @@ namespace RecipeGate
                 peer.m_rpc.Register<ZPackage>(VersionChannel, ReceiveVersion);
                 peer.m_rpc.Register<ZPackage>(MapChannel, ReceiveMap);
                 peer.m_rpc.Register<ZPackage>(ConfirmChannel, ReceiveConfirmation);
-                peer.m_rpc.Register<ZPackage>("aldarix.recipegate.discovery.1", Descoberta.Receber);
+                peer.m_rpc.Register<ZPackage>(Descoberta.Canal, Descoberta.Receber);
                 ZPackage package = new ZPackage();
                 package.Write("1.0.2");
                 peer.m_rpc.Invoke(VersionChannel, package);
@@ -356,16 +356,16 @@ namespace RecipeGate
 
         /// <summary>
         /// Builds the policy packet once per revision and caches it. It refuses to build unless the
-        /// derived map has exactly 851 entries and the overrides fit MaxOverrides. The field order
-        /// here must match the read order in ReceiveMap, and the same fields go to PolicyHash on
-        /// both sides.
+        /// derived map has exactly OfficialCatalog.ItemCount entries and the overrides fit
+        /// MaxOverrides. The field order here must match the read order in ReceiveMap, and the
+        /// same fields go to PolicyHash on both sides.
         /// </summary>
         private static bool PreparePacket()
         {
             try
             {
                 if (_currentPacket != null) return true;
-                if (Mapa.Derivado == null || Mapa.Derivado.Count != 851)
+                if (Mapa.Derivado == null || Mapa.Derivado.Count != OfficialCatalog.ItemCount)
                 {
                     RecipeGatePlugin.Log.LogError("invalid official baseline; policy will not be sent.");
                     return false;
@@ -379,14 +379,14 @@ namespace RecipeGate
                 // Wraps from int.MaxValue back to 1, so the revision stays positive as ReceiveMap
                 // requires.
                 _currentRevision = _currentRevision == int.MaxValue ? 1 : _currentRevision + 1;
-                byte[] hash = NetworkCore.PolicyHash(ProtocolVersion, "1.0.2", _currentRevision, RecipeGatePlugin.Enabled.Value, overrides, 851, OfficialBaseHash);
+                byte[] hash = NetworkCore.PolicyHash(ProtocolVersion, "1.0.2", _currentRevision, RecipeGatePlugin.Enabled.Value, overrides, OfficialCatalog.ItemCount, OfficialBaseHash);
                 ZPackage packet = new ZPackage();
                 packet.Write(ProtocolVersion);
                 packet.Write("1.0.2");
                 packet.Write(_currentRevision);
                 packet.Write(RecipeGatePlugin.Enabled.Value);
                 packet.Write(overrides);
-                packet.Write(851);
+                packet.Write(OfficialCatalog.ItemCount);
                 // Each byte array is preceded by its length, which is why ReceiveMap reads an int
                 // before each array.
                 packet.Write(OfficialBaseHash);
@@ -437,7 +437,7 @@ namespace RecipeGate
                 if (hashLength != 32) throw new InvalidDataException("invalid policy signature length");
                 byte[] hash = packet.ReadByteArray(hashLength);
                 // Example: after r5 is accepted, a resend of r5 passes but r4 is refused.
-                if (protocol != ProtocolVersion || version != "1.0.2" || revision <= 0 || revision < _lastRevisionReceived || overrides == null || overrides.Length > MaxOverrides || count != 851
+                if (protocol != ProtocolVersion || version != "1.0.2" || revision <= 0 || revision < _lastRevisionReceived || overrides == null || overrides.Length > MaxOverrides || count != OfficialCatalog.ItemCount
                     || baseHash == null || baseHash.Length != 32 || hash == null || hash.Length != 32) throw new InvalidDataException("header is out of bounds");
                 if (!NetworkCore.BytesEqual(baseHash, OfficialBaseHash)) throw new InvalidDataException("client official baseline differs from the server baseline");
                 if (!NetworkCore.BytesEqual(hash, NetworkCore.PolicyHash(protocol, version, revision, isOn, overrides, count, baseHash))) throw new InvalidDataException("policy SHA-256 does not match");

@@ -137,7 +137,7 @@ namespace RecipeGate
             if (uid == 0)
                 return false;
 
-            string pasta = Path.Combine(Path.Combine(Paths.ConfigPath, "aldarix.recipegate"), "shared-discovery");
+            string pasta = Path.Combine(Path.Combine(Paths.ConfigPath, RecipeGatePlugin.GUID), "shared-discovery");
             _arquivo = Path.Combine(pasta, DescobertaNucleo.NomeDoArquivo(net.GetWorldName(), uid));
             try
             {
