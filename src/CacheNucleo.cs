@@ -7,7 +7,7 @@ namespace RecipeGate
     /// <summary>Pure validation/encoding for the compatible server/client data cache subfiles.</summary>
     public static class CacheNucleo
     {
-        private const int Magica = unchecked((int)0x32434752); // "RGC2" little-endian.
+        private const int Magica = 0x32434752; // "RGC2" little-endian.
         public const int Formato = 2;
         public const int MaxArquivo = 256 * 1024;
         private const int MaxTexto = 128;

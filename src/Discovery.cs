@@ -255,7 +255,7 @@ namespace RecipeGate
                 if (onlyTo != null && !ReferenceEquals(peer.m_rpc, onlyTo)) continue;
                 for (var b = 0; b < batches.Count; b++)
                 {
-                    try { peer.m_rpc.Invoke(Channel, new object[] { DiscoveryCore.Pack(isInitial, batches[b]) }); }
+                    try { peer.m_rpc.Invoke(Channel, DiscoveryCore.Pack(isInitial, batches[b])); }
                     catch (Exception e)
                     {
                         RecipeGatePlugin.Log.LogWarning("failed to send shared discovery: " + e.Message);
@@ -507,7 +507,7 @@ namespace RecipeGate
             try
             {
                 for (var b = 0; b < batches.Count; b++)
-                    connection.Invoke(Channel, new object[] { DiscoveryCore.Pack(false, batches[b]) });
+                    connection.Invoke(Channel, DiscoveryCore.Pack(false, batches[b]));
                 // The pending names are cleared only when every batch went out. After a failure
                 // all of them are sent again, and the server ignores those it already has.
                 _toSend.Clear();

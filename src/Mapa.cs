@@ -764,16 +764,14 @@ namespace RecipeGate
             {
                 if (contagem > 0 && bruto != null && bruto.Length > 0)
                 {
-                    string principal = caminho;
-                    string destino = principal;
-                    Directory.CreateDirectory(Path.GetDirectoryName(destino));
+                    Directory.CreateDirectory(Path.GetDirectoryName(caminho));
                     byte[] frame = CacheNucleo.Montar(RecipeGatePlugin.VERSION, assinatura, contagem,
                         bruto, maxBruto, MaxComprimidoCache);
-                    string backup = principal + ".bak";
+                    string backup = caminho + ".bak";
                     // The process id plus a fresh GUID keeps two writers from sharing a temporary
                     // name. FileMode.CreateNew then refuses to open a file that already exists
                     // rather than overwriting it.
-                    temporario = destino + ".tmp-" + Process.GetCurrentProcess().Id + "-"
+                    temporario = caminho + ".tmp-" + Process.GetCurrentProcess().Id + "-"
                         + Guid.NewGuid().ToString("N");
                     using (FileStream stream = new FileStream(temporario, FileMode.CreateNew, FileAccess.Write, FileShare.None))
                     {
@@ -782,21 +780,21 @@ namespace RecipeGate
                         // never points at a file that is only partly written.
                         stream.Flush(true);
                     }
-                    if (File.Exists(destino))
+                    if (File.Exists(caminho))
                     {
                         // File.Replace moves the temporary file onto the destination and the old
                         // destination onto the backup in one call. On success the temporary file
                         // is gone, so it is cleared here. The copy fallbacks leave it set, and the
                         // finally block deletes it.
-                        try { File.Replace(temporario, destino, backup, true); temporario = null; }
-                        catch (PlatformNotSupportedException) { File.Copy(destino, backup, true); File.Copy(temporario, destino, true); }
-                        catch (IOException) { File.Copy(destino, backup, true); File.Copy(temporario, destino, true); }
+                        try { File.Replace(temporario, caminho, backup, true); temporario = null; }
+                        catch (PlatformNotSupportedException) { File.Copy(caminho, backup, true); File.Copy(temporario, caminho, true); }
+                        catch (IOException) { File.Copy(caminho, backup, true); File.Copy(temporario, caminho, true); }
                     }
                     else
                     {
                         // With no earlier file there is nothing to back up, so a plain move is
                         // enough.
-                        File.Move(temporario, destino);
+                        File.Move(temporario, caminho);
                         temporario = null;
                     }
                 }
