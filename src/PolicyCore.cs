@@ -8,10 +8,6 @@
  */
 using System;
 using System.Collections.Generic;
-using System.IO.Compression;
-using System.Runtime.CompilerServices;
-using System.Security.Cryptography;
-using Stopwatch = System.Diagnostics.Stopwatch;
 
 namespace RecipeGate
 {

@@ -1,13 +1,5 @@
-using BepInEx;
-using BepInEx.Bootstrap;
-using BepInEx.Configuration;
-using HarmonyLib;
-using SoftReferenceableAssets;
 using System;
 using System.Collections.Generic;
-using System.Runtime.CompilerServices;
-using UnityEngine;
-using System.Reflection.Emit;
 
 namespace RecipeGate
 {
