@@ -3,7 +3,7 @@ using HarmonyLib;
 
 namespace RecipeGate
 {
-    // Liga o plugin ao ciclo de vida do jogo: mapa do mundo, conexões, saída do mundo e console.
+    // Joins the plugin to the game's life cycle: world map, connections, world exit and console.
 
     /// <summary>
     /// The server builds the map once per world, when the world's spawn system wakes, and asks for
@@ -28,7 +28,7 @@ namespace RecipeGate
         }
     }
 
-    // Cada conexão nova ganha os canais do RecipeGate e manda a versão.
+    // Every new connection gets RecipeGate's channels and sends the version.
     [HarmonyPatch(typeof(ZNet), "OnNewConnection")]
     static class NovaConexaoPatch
     {
@@ -51,7 +51,7 @@ namespace RecipeGate
         }
     }
 
-    // Saindo do mundo: grava a descoberta compartilhada e esquece mapa e política.
+    // Leaving the world saves the shared discovery and forgets the map and the policy.
     [HarmonyPatch(typeof(ZNet), "OnDestroy")]
     static class SaidaDoMundoPatch
     {
